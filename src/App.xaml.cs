@@ -80,7 +80,7 @@ public partial class App : Application {
             int pagesAt = Array.IndexOf(args, "--pages");
             string[]? pages = pagesAt >= 0 && pagesAt + 1 < args.Length ? args[pagesAt + 1].Split(',') : null;
             try {
-                ThemeManager.Init(ThemeMode.Light);
+                ThemeManager.Init(Metla.ThemeMode.Light);
                 await Snapshots(args[snap + 1], pages);
             } catch (Exception ex) {
                 try {
@@ -208,7 +208,7 @@ public partial class App : Application {
                 tab.IsChecked = true;
                 await Task.Delay(8000);
             }
-            foreach (ThemeMode theme in new[] { ThemeMode.Light, ThemeMode.Dark }) {
+            foreach (Metla.ThemeMode theme in new[] { Metla.ThemeMode.Light, Metla.ThemeMode.Dark }) {
                 ThemeManager.Apply(theme, false);
                 // Letting the dispatcher reach ApplicationIdle, plus a short delay, gives the new
                 // theme's resources and layout time to settle before capture.
@@ -226,7 +226,7 @@ public partial class App : Application {
                 png.Save(fs);
             }
             // Resets to light so every page starts from the same theme.
-            ThemeManager.Apply(ThemeMode.Light, false);
+            ThemeManager.Apply(Metla.ThemeMode.Light, false);
         }
         window.Close();
     }

@@ -263,9 +263,9 @@ public partial class MainWindow : Window
     private void SyncThemeMenu()
     {
         // The checkmarks follow ThemeManager.Mode. Theme_Click calls this after applying a theme.
-        ThemeSystem.IsChecked = ThemeManager.Mode == ThemeMode.System;
-        ThemeLight.IsChecked = ThemeManager.Mode == ThemeMode.Light;
-        ThemeDark.IsChecked = ThemeManager.Mode == ThemeMode.Dark;
+        ThemeSystem.IsChecked = ThemeManager.Mode == Metla.ThemeMode.System;
+        ThemeLight.IsChecked = ThemeManager.Mode == Metla.ThemeMode.Light;
+        ThemeDark.IsChecked = ThemeManager.Mode == Metla.ThemeMode.Dark;
     }
 
     private void Theme_Click(object sender, RoutedEventArgs e)

@@ -88,4 +88,12 @@ internal static partial class FolderPicker
         void GetParent(out IShellItem ppsi);
         void GetDisplayName(uint sigdnName, [MarshalAs(UnmanagedType.LPWStr)] out string ppszName);
     }
+
+    /// <summary>The shell's FileOpenDialog coclass; new-ing it creates the COM object.</summary>
+    [ComImport]
+    [Guid("DC1C5A9C-E88A-4dde-A5A1-60F82A20AEF7")]
+    [ClassInterface(ClassInterfaceType.None)]
+    private class FileOpenDialogRcw
+    {
+    }
 }

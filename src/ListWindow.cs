@@ -20,9 +20,13 @@ internal static class ListWindow
 {
     /// <summary>
     /// Path serves as both the binding path and the sort path. A Width of 0 or less gives a star
-    /// column that shares the leftover space, and Right right-aligns the cell text.
+    /// column that shares the leftover space, and Right right-aligns the cell text. Middle centres
+    /// the text vertically; with false it stays at the top of the row.
     /// </summary>
-    public sealed record Column(string Header, string Path, double Width = 0, bool Right = false);
+    public sealed record Column(string Header, string Path, double Width = 0, bool Right = false)
+    {
+        public bool Middle { get; init; } = true;
+    }
 
     public static void Show(Window? owner, string title, string summary, System.Collections.IEnumerable items,
         IEnumerable<Column> columns, string? actionText = null, Action<object>? action = null)
@@ -64,8 +68,9 @@ internal static class ListWindow
         bottom.Children.Add(close);
 
         var grid = new DataGrid { SelectionMode = DataGridSelectionMode.Single };
-        foreach (var (header, path, width, right) in columns)
+        foreach (var c in columns)
         {
+            var (header, path, width, right) = c;
             var col = new DataGridTextColumn
             {
                 Header = Loc.T(header),
@@ -77,6 +82,7 @@ internal static class ListWindow
             // requested; long text is cut with an ellipsis.
             var style = new Style(typeof(TextBlock));
             style.Setters.Add(new Setter(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis));
+            style.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty, c.Middle ? VerticalAlignment.Center : VerticalAlignment.Top));
             if (right)
             {
                 style.Setters.Add(new Setter(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Right));

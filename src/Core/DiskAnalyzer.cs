@@ -29,16 +29,16 @@ public sealed class DirNode {
 /// Total sums every matched item, while Items may hold only the largest ones a TopN kept, so Total
 /// can exceed the sum of Items.
 /// </summary>
-public sealed record Finding(string Title, string Hint, List<(long Size, string Path)> Items, long Total);
+public sealed record Finding(string Title, string Hint, List<(long bytes, string path)> Items, long Total);
 
 public sealed class AnalysisResult {
     public DirNode Root = new();
     public long FileCount;
     public TimeSpan Elapsed;
-    public List<(long Size, string Path)> Biggest = [];
-    public List<(string Ext, long Size, long Count)> Types = [];
+    public List<(long bytes, string path)> Biggest = [];
+    public List<(string ext, long bytes, long count)> Types = [];
     public List<Finding> Findings = [];
-    public List<(long Size, string Path)> OldFiles = [];
+    public List<(long bytes, string path)> OldFiles = [];
     public List<string> EmptyDirs = [];
     public Dictionary<string, DirNode> JunkNodes = new(StringComparer.OrdinalIgnoreCase);   // путь папки-мусора → узел
     /// <summary>

@@ -43,4 +43,111 @@ internal static class WinRtUsage
         WindowsDeleteString(h);
         return s;
     }
+
+    /// <summary>Любое состояние роуминга и общей сети: NetworkUsageStates { Any, Any }.</summary>
+    [StructLayout(LayoutKind.Sequential)] struct UsageStates { public int Roaming, Shared; }
+
+    /// <summary>
+    /// Traffic per app between start and end over every connection profile, through
+    /// IConnectionProfile3.GetAttributedNetworkUsageAsync. Must run on an MTA thread; the async
+    /// operation is polled until it leaves the Started state. A profile that fails is skipped and
+    /// its error is reported only if no profile answered.
+    /// </summary>
+    public static unsafe List<AppUsage> Query(DateTimeOffset start, DateTimeOffset end, out string? error)
+    {
+        var list = new List<AppUsage>();
+        error = null;
+        const string cls = "Windows.Networking.Connectivity.NetworkInformation";
+        Check(WindowsCreateString(cls, cls.Length, out nint name));
+        nint statics, profiles;
+        try { var iid = IidStatics; Check(RoGetActivationFactory(name, ref iid, out statics)); }
+        finally { WindowsDeleteString(name); }
+        try { Check(((delegate* unmanaged[Stdcall]<nint, nint*, int>)V(statics)[6])(statics, &profiles)); }
+        finally { Marshal.Release(statics); }
+        bool answered = false;
+        try
+        {
+            uint count;
+            Check(((delegate* unmanaged[Stdcall]<nint, uint*, int>)V(profiles)[7])(profiles, &count));
+            for (uint i = 0; i < count; i++)
+            {
+                nint profile;
+                if (((delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)V(profiles)[6])(profiles, i, &profile) < 0) continue;
+                try { ReadProfile(profile, start, end, list); answered = true; }
+                catch (Exception ex) { error = ex.Message; }
+                finally { Marshal.Release(profile); }
+            }
+        }
+        finally { Marshal.Release(profiles); }
+        if (answered) error = null;
+        return list;
+    }
+
+    static unsafe void ReadProfile(nint profile, DateTimeOffset start, DateTimeOffset end, List<AppUsage> list)
+    {
+        var iid = IidProfile3;
+        Check(Marshal.QueryInterface(profile, in iid, out nint p3));
+        nint op;
+        try
+        {
+            Check(((delegate* unmanaged[Stdcall]<nint, long, long, UsageStates, nint*, int>)V(p3)[6])(
+                p3, start.UtcDateTime.ToFileTimeUtc(), end.UtcDateTime.ToFileTimeUtc(), default, &op));
+        }
+        finally { Marshal.Release(p3); }
+        try
+        {
+            var iidInfo = IidAsyncInfo;
+            Check(Marshal.QueryInterface(op, in iidInfo, out nint info));
+            try
+            {
+                int status;
+                while (true)
+                {
+                    Check(((delegate* unmanaged[Stdcall]<nint, int*, int>)V(info)[7])(info, &status));
+                    if (status != 0) break;
+                    Thread.Sleep(20);
+                }
+                if (status != 1)
+                {
+                    int hr = 0;
+                    ((delegate* unmanaged[Stdcall]<nint, int*, int>)V(info)[8])(info, &hr);
+                    Check(hr < 0 ? hr : unchecked((int)0x80004004)); // E_ABORT for a cancelled operation
+                }
+            }
+            finally { Marshal.Release(info); }
+
+            nint vec;
+            Check(((delegate* unmanaged[Stdcall]<nint, nint*, int>)V(op)[8])(op, &vec));
+            try
+            {
+                uint n;
+                Check(((delegate* unmanaged[Stdcall]<nint, uint*, int>)V(vec)[7])(vec, &n));
+                for (uint i = 0; i < n; i++)
+                {
+                    nint u;
+                    if (((delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)V(vec)[6])(vec, i, &u) < 0) continue;
+                    try
+                    {
+                        var iidUsage = IidUsage;
+                        Check(Marshal.QueryInterface(u, in iidUsage, out nint usage));
+                        try
+                        {
+                            ulong sent, recv;
+                            nint id, nm;
+                            Check(((delegate* unmanaged[Stdcall]<nint, ulong*, int>)V(usage)[6])(usage, &sent));
+                            Check(((delegate* unmanaged[Stdcall]<nint, ulong*, int>)V(usage)[7])(usage, &recv));
+                            Check(((delegate* unmanaged[Stdcall]<nint, nint*, int>)V(usage)[8])(usage, &id));
+                            string idText = Str(id);
+                            Check(((delegate* unmanaged[Stdcall]<nint, nint*, int>)V(usage)[9])(usage, &nm));
+                            list.Add(new AppUsage(idText, Str(nm), (long)sent, (long)recv));
+                        }
+                        finally { Marshal.Release(usage); }
+                    }
+                    finally { Marshal.Release(u); }
+                }
+            }
+            finally { Marshal.Release(vec); }
+        }
+        finally { Marshal.Release(op); }
+    }
 }

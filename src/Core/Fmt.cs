@@ -38,8 +38,8 @@ public static class Fmt
 
     public static string DaysAgo(int? days) => days switch
     {
-        null => Loc.T("нет данных"),
-        0 => Loc.T("сегодня"),
+        null => "нет данных",
+        0 => "сегодня",
         int n => $"{n} {Plural(n, "день", "дня", "дней")} назад",
     };
 }

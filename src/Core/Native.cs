@@ -295,8 +295,7 @@ public static class Native
         }
     }
 
-    public static bool HasValidSignature(string path) =>
-        VerifySignature(path).State is SignatureState.Valid or SignatureState.CatalogValid;
+    public static bool HasValidSignature(string path) => VerifySignature(path).IsValid;
 
     // ---------- AMSI ----------
 

@@ -15,6 +15,6 @@ public sealed record SignatureInfo(SignatureState State, string Signer)
     /// </summary>
     public static readonly SignatureInfo None = new(Signer: "", State: SignatureState.Unsigned);
 
-    /// <returns>returns true if the signature is valid, or if the signer is unknown.</returns>
-    public bool IsValid => State is SignatureState.ValidSigned or SignatureState.UnknownSigner;
+    /// <returns>returns true if the file's own signature or its Windows catalog signature is valid.</returns>
+    public bool IsValid => State is SignatureState.Valid or SignatureState.CatalogValid;
 }

@@ -4,7 +4,6 @@
  * through WinVerifyTrust (embedded signature first, then the system catalogs) and the AMSI entry
  * points. Everything here runs on Windows only.
  */
-using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
@@ -206,9 +205,9 @@ public static class Native
     static readonly Guid VerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
 
     [DllImport("wintrust.dll")] static extern int WinVerifyTrust(nint hwnd, ref Guid action, ref WINTRUST_DATA data);
-    [DllImport("wintrust.dll")] static extern bool CryptCATAdminAcquireContext(out nint admin, nint subsystem, int flags);
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)] static extern bool CryptCATAdminAcquireContext2(out nint admin, nint subsystem, string algorithm, nint policy, int flags);
     [DllImport("wintrust.dll")] static extern bool CryptCATAdminReleaseContext(nint admin, int flags);
-    [DllImport("wintrust.dll")] static extern bool CryptCATAdminCalcHashFromFileHandle(SafeHandle file, ref int size, byte[]? hash, int flags);
+    [DllImport("wintrust.dll")] static extern bool CryptCATAdminCalcHashFromFileHandle2(nint admin, SafeHandle file, ref int size, byte[]? hash, int flags);
     [DllImport("wintrust.dll")] static extern nint CryptCATAdminEnumCatalogFromHash(nint admin, byte[] hash, int size, int flags, nint prev);
     [DllImport("wintrust.dll")] static extern bool CryptCATAdminReleaseCatalogContext(nint admin, nint info, int flags);
     [DllImport("wintrust.dll")] static extern bool CryptCATCatalogInfoFromContext(nint info, ref CATALOG_INFO ci, int flags);
@@ -238,16 +237,17 @@ public static class Native
     /// <summary>Каталог Windows, в котором записан хэш файла, и результат его проверки.</summary>
     static (string? catalog, int result) VerifyCatalog(string path)
     {
-        if (!CryptCATAdminAcquireContext(out nint admin, 0, 0)) return (null, -1);
+        // Catalogs of current Windows versions are keyed by SHA-256.
+        if (!CryptCATAdminAcquireContext2(out nint admin, 0, "SHA256", 0, 0)) return (null, -1);
         try
         {
             byte[] hash;
             using (var fs = File.OpenRead(path))
             {
                 int size = 0;
-                CryptCATAdminCalcHashFromFileHandle(fs.SafeFileHandle, ref size, null, 0);
+                CryptCATAdminCalcHashFromFileHandle2(admin, fs.SafeFileHandle, ref size, null, 0);
                 hash = new byte[size];
-                if (size == 0 || !CryptCATAdminCalcHashFromFileHandle(fs.SafeFileHandle, ref size, hash, 0)) return (null, -1);
+                if (size == 0 || !CryptCATAdminCalcHashFromFileHandle2(admin, fs.SafeFileHandle, ref size, hash, 0)) return (null, -1);
             }
             nint ctx = CryptCATAdminEnumCatalogFromHash(admin, hash, hash.Length, 0, 0);
             if (ctx == 0) return (null, -1);

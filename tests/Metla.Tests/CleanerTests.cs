@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Metla.Core;
 using Xunit;
 
@@ -42,5 +43,31 @@ public class CleanerTests
         Assert.Equal(2048, last.Bytes);
         Assert.Equal("Кэш: 2,0 КБ", last.Details);
         Assert.Equal(2048, Cleaner.LastCleanup()?.Bytes);
+    }
+
+    [Fact]
+    public void Each_preset_button_of_the_page_selects_what_its_rule_picks()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "src", "Pages", "CleanPage.xaml"))) dir = dir.Parent!;
+        var xaml = File.ReadAllText(Path.Combine(dir.FullName, "src", "Pages", "CleanPage.xaml"));
+        var tags = Regex.Matches(xaml, "Tag=\"(\\w+)\" Click=\"Preset_Click\"").Select(m => m.Groups[1].Value).ToArray();
+        Assert.Equal(4, tags.Length);
+
+        // Sample ids: on by default (utemp, wupd, chrome, electron) or not (recycle, telegram, unity).
+        var rules = new Dictionary<string, Func<CleanItem, bool>>
+        {
+            ["quick"] = c => c.Id is "utemp" or "chrome" or "electron",
+            ["normal"] = c => c.Id is not ("recycle" or "telegram" or "unity"),
+            ["deep"] = c => c.Id is not ("recycle" or "telegram"),
+            ["none"] = c => false,
+        };
+        foreach (var tag in tags)
+        {
+            var items = Cleaner.Categories();
+            Cleaner.ApplyPreset(items, tag);
+            foreach (var c in items.Where(c => c.Id is "utemp" or "wupd" or "chrome" or "electron" or "recycle" or "telegram" or "unity"))
+                Assert.True(rules[tag](c) == c.On, $"{tag}: {c.Id}");
+        }
     }
 }

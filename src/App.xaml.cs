@@ -25,8 +25,8 @@ namespace Metla;
 
 public partial class App : Application {
     /// <summary>
-    /// Held for the life of the process so the named mutex stays owned. Restart releases and closes
-    /// it before launching a new copy.
+    /// Held for the life of the process so the named mutex stays owned. Restart and the admin
+    /// relaunch release and close it before launching a new copy.
     /// </summary>
     static Mutex? _single;
     const string PipeName = "Metla.Single.Pipe";
@@ -126,14 +126,24 @@ public partial class App : Application {
     }
 
     public static void Restart() {
+        ReleaseSingle();
+        Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true });
+        Current.Shutdown();
+    }
+
+    /// <summary>
+    /// Lets a copy started next become the single instance instead of handing over to this one.
+    /// HoldSingle takes the lock back when that copy did not start.
+    /// </summary>
+    internal static void ReleaseSingle() {
         try {
             _single?.ReleaseMutex();
             _single?.Dispose();
             _single = null;
         } catch { }
-        Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true });
-        Current.Shutdown();
     }
+
+    internal static void HoldSingle() => _single ??= new Mutex(true, "Local\\Metla.Single", out _);
 
     /// <summary>
     /// Paths are joined with newlines. Disposing the writer and the pipe closes the stream, which

@@ -293,6 +293,7 @@ public static class Loc
         ["Проверить файл или папку на вирусы…"] = "Scan a file or folder for viruses…",
         ["Создать ярлык на рабочем столе"] = "Create desktop shortcut",
         ["Открыть папку программы"] = "Open program folder",
+        ["Тема"] = "Theme",
         ["Тема как в Windows"] = "Theme: same as Windows",
         ["Светлая тема"] = "Light theme",
         ["Тёмная тема"] = "Dark theme",

@@ -72,7 +72,14 @@ public static class Shell
     }
 
     /// <summary>Запускает эту же программу от администратора; вызывающий затем закрывает текущую.</summary>
-    public static bool RelaunchAsAdmin() => Environment.ProcessPath is { } exe && RunElevated(exe, "", false);
+    public static bool RelaunchAsAdmin()
+    {
+        if (Environment.ProcessPath is not { } exe) return false;
+        App.ReleaseSingle();
+        if (RunElevated(exe, "", false)) return true;
+        App.HoldSingle();   // UAC отклонён: эта копия остаётся единственной
+        return false;
+    }
 
     /// <summary>Ярлык на рабочем столе; возвращает путь к нему.</summary>
     public static string CreateDesktopShortcut()

@@ -208,13 +208,18 @@ internal static class DiskAnalyzer {
 
         res.Biggest = topFiles.Sorted();
         res.OldFiles = old.Sorted();
+        // Folders still on the stack after a stop were never read, so neither they nor their
+        // ancestors are known to be empty.
+        var unread = new HashSet<DirNode>();
+        foreach (var p in stack)
+            for (var n = p; n is not null && unread.Add(n); n = n.Parent) { }
         var appdataLower = Path.Combine(Dirs.User, "AppData").ToLowerInvariant();
         foreach (var dn in all) {          // пустые папки: только те, у чьего родителя есть файлы
             if (res.EmptyDirs.Count >= 3000) break;
             // Files is now a subtree count, so only folders with nothing beneath qualify; a
             // non-empty parent limits this to the topmost folder of an empty chain and excludes
             // the root.
-            if (dn.Parent is null || dn.Files != 0 || dn.Protected || dn.Parent.Files == 0) continue;
+            if (dn.Parent is null || dn.Files != 0 || dn.Protected || dn.Parent.Files == 0 || unread.Contains(dn)) continue;
             // Skips folders under the user's AppData and those for which Safety.IsProtected
             // returns true.
             if (!dn.Path.ToLowerInvariant().StartsWith(appdataLower + "\\") && !Safety.IsProtected(dn.Path))

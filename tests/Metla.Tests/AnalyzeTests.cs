@@ -37,4 +37,37 @@ public class AnalyzeTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    [Fact]
+    public void A_stopped_run_lists_no_unread_folder_as_empty()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "metla-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        File.WriteAllBytes(Path.Combine(root, "r.txt"), new byte[1]);
+        try
+        {
+            // The first progress report, which stops the walk, comes only after 120 ms, so the
+            // tree grows until a walk lasts that long.
+            for (var n = 0; n < 400_000;)
+            {
+                for (var end = n + 5000; n < end; n++)
+                {
+                    Directory.CreateDirectory(Path.Combine(root, "d" + n));
+                    File.WriteAllBytes(Path.Combine(root, "d" + n, "f"), new byte[1]);
+                }
+                using var cts = new CancellationTokenSource();
+                var res = DiskAnalyzer.Run(root, new StopOnReport(cts), cts.Token);
+                if (!res.Stopped) continue;
+                Assert.All(res.EmptyDirs, d => Assert.Empty(Directory.EnumerateFileSystemEntries(d)));
+                return;
+            }
+            Assert.Fail("the walk never stopped");
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    sealed class StopOnReport(CancellationTokenSource cts) : IProgress<(long Count, string Path)>
+    {
+        public void Report((long Count, string Path) value) => cts.Cancel();
+    }
 }

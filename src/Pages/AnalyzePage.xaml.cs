@@ -394,6 +394,8 @@ public partial class AnalyzePage : UserControl, IPage, IRefreshable, IBusy
             : Dialog.Confirm(w, "Переместить в корзину " + Fmt.Size(bytes) + "?", lst + "\n\nМесто освободится, когда очистите корзину.", "В корзину", false, "Отмена");
         if (!go) return;
 
+        // File sizes are read before deletion, for the in-place update of their folders below.
+        var fileSizes = paths.Where(File.Exists).ToDictionary(p => p, SizeOf, StringComparer.OrdinalIgnoreCase);
         StatusText.Text = "Удаляю…";
         // Permanent deletion goes path by path with errors swallowed; the recycle bin gets all
         // paths in one call.
@@ -421,6 +423,13 @@ public partial class AnalyzePage : UserControl, IPage, IRefreshable, IBusy
                 {
                     n.Parent.Children.Remove(n);
                     for (var a = n.Parent; a is not null; a = a.Parent) { a.Size -= n.Size; a.Files -= n.Files; }
+                }
+                // A file is no node: its folder loses it from its own files, and every ancestor
+                // from its size and file count.
+                else if (n is null && fileSizes.TryGetValue(p, out var fs) && Find(res.Root, Path.GetDirectoryName(p) ?? "") is { } dir)
+                {
+                    dir.Own -= fs;
+                    for (var a = dir; a is not null; a = a.Parent) { a.Size -= fs; a.Files--; }
                 }
                 foreach (var f in res.Findings) f.Items.RemoveAll(x => gone.Contains(x.path));
                 res.Biggest.RemoveAll(x => gone.Contains(x.path));

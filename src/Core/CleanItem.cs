@@ -70,5 +70,5 @@ public sealed class CleanItem : Observable
     /// At most 12 folders are listed; with 15 roots the tip shows 12 lines plus one line for the 3
     /// others.
     /// </summary>
-    public string RootsTip => Roots.Count == 0 ? "папок не найдено" : string.Join("\n", Roots.Take(12)) + (Roots.Count > 12 ? $"\n…и ещё {Roots.Count - 12}" : "");
+    public string RootsTip => Roots.Count == 0 ? Loc.T("папок не найдено") : string.Join("\n", Roots.Take(12)) + (Roots.Count > 12 ? "\n" + string.Format(Loc.T("…и ещё {0}"), Roots.Count - 12) : "");
 }

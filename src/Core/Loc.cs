@@ -30,8 +30,8 @@ namespace Metla.Core;
 ///    assigns the text gets it translated.
 ///
 /// 2. Texts fixed in XAML are translated by Apply on the logical tree.
-///    A TextBlock with several inlines is not rewritten: that would lose
-///    bold parts and hyperlinks.
+///    A TextBlock with several inlines, or a lone non-plain one, is not
+///    rewritten: that would lose bold parts and hyperlinks.
 /// </summary>
 public static class Loc
 {
@@ -142,23 +142,26 @@ public static class Loc
             // A bound Text is skipped entirely, because SetValue would write a local value over
             // the binding. Such a TextBlock gets no listener either.
             case TextBlock tb when BindingOperations.GetBindingExpression(tb, TextBlock.TextProperty) is null:
-                // Zero or one inline means plain text, or none, which Fix can replace. With more
-                // inlines the text is left alone, but the listener below is still attached, so a
-                // later assignment of Text is translated.
-                if (tb.Inlines.Count <= 1) Fix(tb, TextBlock.TextProperty, tb.Text);
+                // No inline, or a single plain run, means plain text, which Fix can replace. A lone
+                // hyperlink or bold span, or several inlines, are left alone, but the listener below
+                // is still attached, so a later assignment of Text is translated.
+                if (tb.Inlines.Count <= 1 && tb.Inlines.FirstInline is null or System.Windows.Documents.Run)
+                    Fix(tb, TextBlock.TextProperty, tb.Text);
                 // Hooked.Add returns false for an element seen before, so walking the same tree
                 // again does not attach a second handler.
                 if (Hooked.Add(tb)) TextDesc.AddValueChanged(tb, OnChanged);
                 break;
             // Menu-item headers and similar headers are assigned directly, without a listener. A
             // header that code changes after Apply stays as written unless that code passes it
-            // through T.
-            case HeaderedItemsControl h when h.Header is string sh:
+            // through T. A bound header is skipped, as a bound Text is.
+            case HeaderedItemsControl h when h.Header is string sh &&
+                                             BindingOperations.GetBindingExpression(h, HeaderedItemsControl.HeaderProperty) is null:
                 h.Header = T(sh);
                 break;
             // As above, this is a one-time rewrite of a string header with no listener. Through
             // Fix it would gain nothing, because no handler watches Header.
-            case HeaderedContentControl hc when hc.Header is string shc:
+            case HeaderedContentControl hc when hc.Header is string shc &&
+                                                BindingOperations.GetBindingExpression(hc, HeaderedContentControl.HeaderProperty) is null:
                 hc.Header = T(shc);
                 break;
             // Only string content qualifies. Content that is another element is reached through
@@ -181,8 +184,9 @@ public static class Loc
         }
 
         // Runs for every FrameworkElement, whichever case above matched or if none did. A ToolTip
-        // that is not a plain string is not changed here.
-        if (d is FrameworkElement { ToolTip: string tt } fe)
+        // that is not a plain string, or is bound, is not changed here.
+        if (d is FrameworkElement { ToolTip: string tt } fe &&
+            BindingOperations.GetBindingExpression(fe, FrameworkElement.ToolTipProperty) is null)
             fe.ToolTip = T(tt);
 
         // GetChildren can return objects that are not DependencyObjects, such as plain string
@@ -345,6 +349,8 @@ public static class Loc
         ["Очистка…"] = "Cleaning…",
         ["пусто"] = "empty",
         ["нужны права администратора"] = "requires administrator",
+        ["папок не найдено"] = "no folders found",
+        ["…и ещё {0}"] = "…and {0} more",
         ["Создание точки восстановления…"] = "Creating restore point…",
         ["Очистка отменена."] = "Cleanup cancelled.",
         ["Сбор списка файлов…"] = "Collecting file list…",

@@ -106,6 +106,8 @@ public sealed class EtwNetwork : IDisposable
 
         try
         {
+            // A session stopped from outside leaves its trace open; it is closed before a restart.
+            if (_trace != ulong.MaxValue) { CloseTrace(_trace); _trace = ulong.MaxValue; }
             // Старая сессия оставалась бы до перезагрузки — останавливаем, если осталась.
             var props = Props();
             int rc;
@@ -133,6 +135,7 @@ public sealed class EtwNetwork : IDisposable
 
             // Set before OpenTrace so the first callbacks already find this instance.
             _current = this;
+            if (_loggerName != nint.Zero) Marshal.FreeHGlobal(_loggerName);
             _loggerName = Marshal.StringToHGlobalUni(SessionName);
 
             // A 448-byte EVENT_TRACE_LOGFILEW: offset 8 is LoggerName, 28 the mode and 424 the
@@ -158,7 +161,8 @@ public sealed class EtwNetwork : IDisposable
             })
             { IsBackground = true, Name = "Metla ETW" };
             _thread.Start();
-            // Stops the session at process exit if Dispose was not called.
+            // Stops the session at process exit if Dispose was not called; subscribed once across restarts.
+            AppDomain.CurrentDomain.ProcessExit -= OnExit;
             AppDomain.CurrentDomain.ProcessExit += OnExit;
             return true;
         }

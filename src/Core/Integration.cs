@@ -88,9 +88,9 @@ internal static class Integration
         var (code, msg) = Shell.Capture("powershell.exe",
             "-NoProfile -ExecutionPolicy Bypass -Command \"Checkpoint-Computer -Description 'Metla' -RestorePointType MODIFY_SETTINGS -ErrorAction Stop\"",
             240000, false);
-        // A successful run whose output contains 1111 is reported as the already-exists case
-        // rather than as a new point.
-        if (code == 0 && msg.Trim().Contains("1111"))
+        // A successful run whose warning names the 1440-minute limit is reported as the
+        // already-exists case rather than as a new point.
+        if (code == 0 && msg.Trim().Contains("1440"))
             return (true, "точка за последние сутки уже есть — Windows не создаёт новую");
         // Failure output is trimmed and cut to its first 400 characters.
         return (code == 0, code == 0 ? "точка восстановления создана" : msg.Trim().Length > 400 ? msg.Trim()[..400] : msg.Trim());

@@ -464,7 +464,7 @@ static class Programs
     {
         var u = new Dictionary<string, DateTime>();
         string? r = null;
-        try { r = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("SteamPath")?.ToString(); }
+        try { using var k = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam"); r = k?.GetValue("SteamPath")?.ToString(); }
         catch { }
         if (string.IsNullOrEmpty(r)) return u;
         // Forward slashes from the registry value are turned into backslashes before the path is

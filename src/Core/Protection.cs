@@ -242,7 +242,8 @@ static class Protection
         var steam = new List<string>();
         try
         {
-            string? path = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("SteamPath")?.ToString();
+            using RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");
+            string? path = key?.GetValue("SteamPath")?.ToString();
             if (path is not null && path.Length > 3)
             {
                 steam.Add(path.Replace('/', '\\'));
@@ -252,7 +253,8 @@ static class Protection
 
         try
         {
-            string? path = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Valve\Steam")?.GetValue("InstallPath")?.ToString();
+            using RegistryKey? key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Valve\Steam");
+            string? path = key?.GetValue("InstallPath")?.ToString();
             if (path is not null && path.Length > 3)
             {
                 steam.Add(path);
@@ -2129,7 +2131,7 @@ static class Protection
                 foreach (string value in key.GetValueNames())
                 {
                     string low = value.TrimEnd('\\').ToLowerInvariant();
-                    bool wide = low.Length <= 3 || broad.Any(r => low == r || r.StartsWith(low + "\\"))
+                    bool wide = (kind != "Extensions" && low.Length <= 3) || broad.Any(r => low == r || r.StartsWith(low + "\\"))
                                 || (kind == "Extensions" && low.TrimStart('.') is "exe" or "dll" or "ps1" or "bat" or "cmd" or "vbs" or "scr" or "js");
                     wide = wide || Safety.Under(low, new[] { Dirs.Temp.ToLowerInvariant() });
                     list.Add(SystemThreat(wide ? Risk.Suspicious : Risk.Info, "Защитник", value,

@@ -90,6 +90,7 @@ public partial class DuplicatesPage : UserControl, IPage, IRefreshable, IBusy
         if (!System.IO.Directory.Exists(root))
         {
             Dialog.Info(Window.GetWindow(this), "Папка не найдена", root);
+            _ready.TrySetResult();
             return;
         }
 
@@ -119,6 +120,7 @@ public partial class DuplicatesPage : UserControl, IPage, IRefreshable, IBusy
             // The finally block restores the buttons and the progress bar even if Find throws.
             _groups = await Task.Run(() => Duplicates.Find(root, minBytes, progress, ct));
         }
+        catch (Exception ex) { InfoText.Text = "Поиск не удался: " + ex.Message; _ready.TrySetResult(); return; }
         finally
         {
             _busy = false;

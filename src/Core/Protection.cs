@@ -909,7 +909,7 @@ static class Protection
                 var list = new List<string>(Why);
                 if (Unscanned && !Danger)
                 {
-                    list.Add(Loc.T(Size > 64L << 20 ? "больше 64 МБ — антивирус его не проверял" : "антивирусу не удалось прочитать файл"));
+                    list.Add(Loc.T(Size > AmsiScanner.MaxFileBytes ? "больше 64 МБ — антивирус его не проверял" : "антивирусу не удалось прочитать файл"));
                 }
 
                 return string.Join("; ", list);

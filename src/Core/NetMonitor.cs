@@ -795,7 +795,7 @@ public static class NetMonitor
         // once.
         var ports = net.Select(c => c.RemotePort).ToHashSet();
         var miners = ports.Where(MinerStrong.Contains).ToList();
-        var miners2 = ports.Where(MinerWeak.Contains).ToList();
+        var weakMiners = ports.Where(MinerWeak.Contains).ToList();
 
         // порты майнинг-пулов
         if (miners.Count > 0 && !system)
@@ -806,13 +806,13 @@ public static class NetMonitor
             risk = Max(risk, s is null ? Risk.Suspicious : (s == true && !transient ? Risk.Suspicious : Risk.Danger));
             notes.Add(Loc.T("соединение с портом майнинг-пула") + " (" + string.Join(", ", miners) + ")");
         }
-        else if (miners2.Count > 0 && !system && cat is not ("browser" or "game" or "torrent" or "media" or "dev"))
+        else if (weakMiners.Count > 0 && !system && cat is not ("browser" or "game" or "torrent" or "media" or "dev"))
         {
             // Weak ports are considered only when no strong port matched, and are skipped for the
             // browser, game, torrent, media and dev categories.
             bool? s = Signed();
             risk = Max(risk, (s == false || transient) ? Risk.Suspicious : Risk.Info);
-            notes.Add(Loc.T("соединение с портом, который часто используют майнеры и трояны") + " (" + string.Join(", ", miners2) + ")");
+            notes.Add(Loc.T("соединение с портом, который часто используют майнеры и трояны") + " (" + string.Join(", ", weakMiners) + ")");
         }
         var rats = ports.Where(RatPorts.Contains).ToList();
         // Deleted files pass !IsSigned() and reach this rule, but only at Info.
@@ -837,7 +837,7 @@ public static class NetMonitor
             notes.Add(torApp ? Loc.T("Tor Browser — анонимная сеть") : Loc.T("соединение через сеть Tor"));
         }
         // системные утилиты-загрузчики (mshta, certutil, bitsadmin, rundll32…) в интернете
-        if (system && row.IsSystem == false && net.Count > 0 && NetLolBins.Contains(Path.GetFileName(path)))
+        if (system && !row.IsSystem && net.Count > 0 && NetLolBins.Contains(Path.GetFileName(path)))
         {
             // This applies only to rows judged system by their path and not by IsSystem: tools
             // from NetLolBins with public connections. powershell and rundll32 get Info, the rest

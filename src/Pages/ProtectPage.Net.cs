@@ -386,8 +386,8 @@ public partial class ProtectPage
         var sel = NetSelected().Where(r => r.HasFile && (block ? !r.Blocked : r.Blocked)).ToList();
 
         // Компоненты Windows не блокируются; снять запрет можно с любой строки.
-        var sel2 = block ? sel.Where(r => !IsWindowsFile(r)).ToList() : sel;
-        if (sel2.Count == 0)
+        var targets = block ? sel.Where(r => !IsWindowsFile(r)).ToList() : sel;
+        if (targets.Count == 0)
         {
             // If the selection held only Windows components, the message says why; otherwise it
             // asks for a suitable row.
@@ -398,7 +398,7 @@ public partial class ProtectPage
             return;
         }
 
-        string list = string.Join("\n", sel2.Select(r => "·  " + r.Path));
+        string list = string.Join("\n", targets.Select(r => "·  " + r.Path));
         // Only blocking asks for confirmation. Unblocking goes ahead directly.
         if (block && !Dialog.Confirm(window, Loc.T("Запретить выход в интернет?"),
                 list + "\n\n" + Loc.T("В брандмауэре Windows появится правило «Metla: …». Снять запрет можно кнопкой «Разблокировать»."),
@@ -415,7 +415,7 @@ public partial class ProtectPage
         {
             // One rule line per program, so the single netsh -f call raises at most one elevation
             // prompt for the whole selection.
-            File.WriteAllLines(script, sel2.Select(r => block ? NetMonitor.BlockArgs(r.Path) : NetMonitor.UnblockArgs(r.Path)));
+            File.WriteAllLines(script, targets.Select(r => block ? NetMonitor.BlockArgs(r.Path) : NetMonitor.UnblockArgs(r.Path)));
             code = await Task.Run(() => RunNetsh("-f \"" + script + "\"", admin));
         }
         catch (Exception ex) { code = -1; errors.Add(ex.Message); }
@@ -428,9 +428,9 @@ public partial class ProtectPage
         _blocked = await Task.Run(NetMonitor.BlockedPaths);
         // done counts rows whose presence in the re-read blocked set matches the target. Blocking
         // 3 programs of which 2 appear in the set gives done 2 and one "name: netsh code" error.
-        int done = sel2.Count(r => _blocked.Contains(r.Path) == block);
-        if (code is not null && done < sel2.Count)
-            errors.AddRange(sel2.Where(r => _blocked.Contains(r.Path) != block)
+        int done = targets.Count(r => _blocked.Contains(r.Path) == block);
+        if (code is not null && done < targets.Count)
+            errors.AddRange(targets.Where(r => _blocked.Contains(r.Path) != block)
                 .Select(r => $"{r.Name}: netsh {code}"));
 
         StatusText.Text = block ? $"{Loc.T("Заблокировано в брандмауэре")}: {done}." : $"{Loc.T("Разблокировано")}: {done}.";

@@ -333,19 +333,19 @@ public partial class ProtectPage : UserControl, IPage, IRefreshable, IHideable, 
         if (ThreatGrid == null) return;
 
         bool quarantineTab = TabQuarantine.IsChecked == true;
-        bool neTab = TabNet.IsChecked == true;
+        bool netTab = TabNet.IsChecked == true;
 
-        ThreatGrid.Visibility = quarantineTab || neTab ? Visibility.Collapsed : Visibility.Visible;
+        ThreatGrid.Visibility = quarantineTab || netTab ? Visibility.Collapsed : Visibility.Visible;
         QuarantineGrid.Visibility = quarantineTab ? Visibility.Visible : Visibility.Collapsed;
-        NetPanel.Visibility = neTab ? Visibility.Visible : Visibility.Collapsed;
+        NetPanel.Visibility = netTab ? Visibility.Visible : Visibility.Collapsed;
 
-        ThreatActions.Visibility = quarantineTab || neTab ? Visibility.Collapsed : Visibility.Visible;
+        ThreatActions.Visibility = quarantineTab || netTab ? Visibility.Collapsed : Visibility.Visible;
         QuarantineActions.Visibility = quarantineTab ? Visibility.Visible : Visibility.Collapsed;
-        NetActions.Visibility = neTab ? Visibility.Visible : Visibility.Collapsed;
+        NetActions.Visibility = netTab ? Visibility.Visible : Visibility.Collapsed;
 
         // The Net tab has its own panel and empty-state text, so the method returns here. Every
         // other tab stops the network loop.
-        if (neTab) { StartNet(); NetEmpty(); return; }
+        if (netTab) { StartNet(); NetEmpty(); return; }
         StopNet();
 
         // Kill shows on Processes and Found, Enable only on the Autorun tab, and Disable on every

@@ -186,10 +186,10 @@ public partial class ToolsPage : IPage
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var text0 = new StackPanel { Margin = new Thickness(0, 0, 24, 0) };
-        text0.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold });
-        text0.Children.Add(new TextBlock { Text = text, Style = (Style)FindResource("Small"), Margin = new Thickness(0, 2, 0, 0) });
-        grid.Children.Add(text0);
+        var texts = new StackPanel { Margin = new Thickness(0, 0, 24, 0) };
+        texts.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold });
+        texts.Children.Add(new TextBlock { Text = text, Style = (Style)FindResource("Small"), Margin = new Thickness(0, 2, 0, 0) });
+        grid.Children.Add(texts);
 
         if (button != null)
         {

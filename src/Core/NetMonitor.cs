@@ -769,13 +769,13 @@ public static class NetMonitor
             else
             {
                 // отдаёт больше, чем получает, — хуже: так уходят данные
-                bool drown = sent > HeavyUpload && sent > recv;
+                bool leaking = sent > HeavyUpload && sent > recv;
                 // For unknown programs: signed gives Suspicious. An unknown signature gives
                 // Suspicious only when a drive path is known but the file is gone, and Info
                 // otherwise. Unsigned gives Danger for odd places, masquerading, or sending over
                 // 500 MiB a day and more than is received; otherwise Suspicious.
                 bool? s = Signed();
-                risk = Max(risk, s == true ? Risk.Suspicious : s is null ? (rawDeleted ? Risk.Suspicious : Risk.Info) : (transient || masquerade || drown) ? Risk.Danger : Risk.Suspicious);
+                risk = Max(risk, s == true ? Risk.Suspicious : s is null ? (rawDeleted ? Risk.Suspicious : Risk.Info) : (transient || masquerade || leaking) ? Risk.Danger : Risk.Suspicious);
                 notes.Add(Loc.T("большой расход трафика") + ": " + what);
                 if (rawDeleted) notes.Add(Loc.T("файл программы уже удалён"));
             }

@@ -32,7 +32,7 @@ public partial class ProtectPage
     /// Per-process byte totals from the previous ETW sample. Null means the next sample has no
     /// baseline and yields no speeds.
     /// </summary>
-    private Dictionary<int, (long Recv, long Send)>? _etwPrev;
+    private Dictionary<int, (long Sent, long Recv)>? _etwPrev;
     private DateTime _etwPrevAt;
 
     /// <summary>
@@ -182,7 +182,7 @@ public partial class ProtectPage
                         // A PID missing from the previous sample gets zero as its old value, so
                         // its whole total counts as this interval's traffic.
                         prev.TryGetValue(kv.Key, out var old);
-                        return ((kv.Value.Item1 - old.Item1) / sec, (kv.Value.Item2 - old.Item2) / sec);
+                        return ((kv.Value.recv - old.Recv) / sec, (kv.Value.sent - old.Sent) / sec);
                     });
                 }
                 // The current sample becomes the baseline for the next tick.

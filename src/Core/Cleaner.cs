@@ -656,7 +656,7 @@ internal static class Cleaner
         if (c.Id == "recycle")
         {
             var (size, n) = Native.RecycleBinInfo();
-            if (delete && n > 0) { Native.EmptyRecycleBin(); return new Result(size, (int)n, size - Native.RecycleBinInfo().Item1, 0, 0, 0); }
+            if (delete && n > 0) { Native.EmptyRecycleBin(); return new Result(size, (int)n, size - Native.RecycleBinInfo().size, 0, 0, 0); }
             return new Result(size, (int)n, 0, 0, 0, 0);
         }
         // With an age of 0 every file passes, except one whose timestamp lies in the future,
@@ -667,7 +667,7 @@ internal static class Cleaner
         int files = 0, locked = 0, sched = 0;
         // Scheduling deletion at reboot needs both the caller's request and an elevated process;
         // otherwise locked files are only counted.
-        bool SL = scheduleLocked && Safety.IsAdmin;
+        bool canSchedule = scheduleLocked && Safety.IsAdmin;
 
         foreach (var root in c.Roots)
         {
@@ -707,7 +707,7 @@ internal static class Cleaner
                     // not just a sharing violation.
                     locked++; lockedBytes += size;
                     // Scheduled counts a file only when DeleteOnReboot reports success.
-                    if (SL && Native.DeleteOnReboot(f.FullName)) sched++;
+                    if (canSchedule && Native.DeleteOnReboot(f.FullName)) sched++;
                 }
             }
             // Once the files of this root are handled, the root and the age cutoff go to

@@ -598,8 +598,8 @@ public static class NetMonitor
                 {
                     // The snapshot is taken at most once per Build call and only when needed; the
                     // first entry for each PID supplies its name.
-                    if ((names ??= Native.ProcessSnapshot().GroupBy(p => p.Item1)
-                            .ToDictionary(g => g.Key, g => g.First().Item3)).TryGetValue(pid, out string? pname) && pname.Length > 0)
+                    if ((names ??= Native.ProcessSnapshot().GroupBy(p => p.pid)
+                            .ToDictionary(g => g.Key, g => g.First().name)).TryGetValue(pid, out string? pname) && pname.Length > 0)
                     {
                         // Names in ServiceHosts mark the row as system and keep their name
                         // unchanged; other names get ".exe". All PIDs with the same name share one

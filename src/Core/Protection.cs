@@ -1295,7 +1295,7 @@ static class Protection
         try
         {
             progress?.Report("Планировщик задач…");
-            string csv = Shell.Capture("schtasks.exe", "/query /fo CSV /v /nh", 60000, true).Item2;
+            string csv = Shell.Capture("schtasks.exe", "/query /fo CSV /v /nh", 60000, true).output;
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string line in csv.Split('\n'))
             {
@@ -1865,7 +1865,7 @@ static class Protection
     /// <summary>Постоянная нагрузка на процессор за всё время жизни процесса — признак скрытого майнера.</summary>
     static void CpuLoad(Rep rep, int pid, string path, long nowFt, bool online)
     {
-        if (Native.ProcessCpuTimes(pid) is not { } times || times.Item3 <= 0)
+        if (Native.ProcessCpuTimes(pid) is not { } times || times.created <= 0)
         {
             return;
         }

@@ -276,20 +276,20 @@ public partial class ProtectPage : UserControl, IPage, IRefreshable, IHideable, 
                 }
 
                 // A full scan gathers every category. A path scan reports only its files.
-                IEnumerable<Threat> ex = paths is null
+                IEnumerable<Threat> results = paths is null
                     ? _autoruns.Concat(_processes).Concat(_system).Concat(_hosts).Concat(_netThreats).Concat(files)
                     : files;
 
                 // A full scan lists only Suspicious or worse, to keep the Found tab short. A
                 // chosen folder also shows entries rated Unknown and above.
                 var minRisk = paths is null ? Risk.Suspicious : Risk.Unknown;
-                var shown = ex.Where(t => t.Risk >= minRisk).OrderByDescending(t => t.Risk);
+                var shown = results.Where(t => t.Risk >= minRisk).OrderByDescending(t => t.Risk);
 
                 foreach (var t in shown)
                     _found.Add(t);
 
-                int c = _found.Count(t => t.Risk == Risk.Danger);
-                int s = _found.Count(t => t.Risk == Risk.Suspicious);
+                int danger = _found.Count(t => t.Risk == Risk.Danger);
+                int suspicious = _found.Count(t => t.Risk == Risk.Suspicious);
 
                 string what = paths is null
                     ? $"автозагрузка и службы: {_autoruns.Count}, процессов: {_processes.Count}, файлов: {filesChecked}"
@@ -298,10 +298,10 @@ public partial class ProtectPage : UserControl, IPage, IRefreshable, IHideable, 
                 // A stopped run still reports what was collected before the stop, marked as
                 // incomplete.
                 string note = ct.IsCancellationRequested ? " Проверка остановлена, результат неполный." : "";
-                InfoText.Text = (c + s != 0 ? $"Опасных: {c}, подозрительных: {s}. " : "Угроз не найдено. ")
+                InfoText.Text = (danger + suspicious != 0 ? $"Опасных: {danger}, подозрительных: {suspicious}. " : "Угроз не найдено. ")
                                 + $"Проверено — {what}, {sw.Elapsed.TotalSeconds:0} с.{note}";
 
-                if (c + s > 0)
+                if (danger + suspicious > 0)
                     StatusText.Text = "Подозрительное не обязательно вредное — смотрите колонку «Причина». Для второго мнения есть кнопка VirusTotal.";
             }
         }
